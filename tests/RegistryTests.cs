@@ -46,4 +46,16 @@ public class RegistryTests
 		Assert.Throws<ExternalException>(() => reg.GetValue("Software\\A\\B", "v"));
 		Assert.Throws<ExternalException>(() => reg.GetValue("Software\\A", "v"));
 	}
+
+	[Fact]
+	public void NamesAreListedSortedAndCounted() {
+		reg.CreateSubKey("Software", "Beta");
+		reg.CreateSubKey("Software", "Alpha");
+		reg.SetDWordValue("Software", "zeta", 1);
+		reg.SetStringValue("Software", "eta", "x");
+		Assert.Equal(new[] { "Alpha", "Beta" }, reg.GetSubKeyNames("Software"));
+		Assert.Equal(new[] { "eta", "zeta" }, reg.GetValueNames("Software"));
+		Assert.Equal(2, reg.SubKeyCount("Software"));
+		Assert.Equal(2, reg.ValueCount("Software"));
+	}
 }

@@ -33,11 +33,11 @@ namespace Registry
 		private static extern int RegCreateKeyEx(uint hKey,string lpSubKey,int lpReserved,string lpClass,RegOptions dwOptions,int samDesired,IntPtr lpSecurityAttributes,ref uint phkResult,ref KeyDisposition lpdwDisposition);
 
 		[DllImport("coredll.dll", SetLastError=true)]
-		private static extern int RegEnumKeyEx(uint hKey,int iIndex,char[] sKeyName,ref int iKeyNameLen, 
+		private static extern int RegEnumKeyEx(uint hKey,int iIndex,[Out] char[] sKeyName,ref int iKeyNameLen, 
 			int iReservedZero,byte[] sClassName,int iClassNameLenZero,int iFiletimeZero);
 		
 		[DllImport("coredll.dll", SetLastError=true)]
-		private static extern int RegEnumValue(uint hKey,int iIndex,char[] sValueName,ref int iValueNameLen, 
+		private static extern int RegEnumValue(uint hKey,int iIndex,[Out] char[] sValueName,ref int iValueNameLen, 
 			int iReservedZero,int iTypeZero,byte[] byData,int iDataLenZero);
 		
 		[DllImport("coredll.dll", SetLastError=true)]
