@@ -10,6 +10,7 @@ using Xunit;
 public class ProgramTests
 {
 	const string State = "System\\CurrentControlSet\\Control\\Power\\State\\";
+	static readonly string[] Keys = { "Resuming", "Suspend", "Unattended" };
 
 	/// <summary>
 	/// Points the stand-in registry at a new empty folder below the test run's folder.
@@ -39,7 +40,7 @@ public class ProgramTests
 
 	static Registry.Registry NewRegistryWithKeys() {
 		Registry.Registry reg = NewRegistry();
-		foreach (string key in new[] { "Resuming", "Suspend", "Unattended" })
+		foreach (string key in Keys)
 			reg.CreateSubKey("", State + key);
 		return reg;
 	}
@@ -73,7 +74,7 @@ public class ProgramTests
 			text = form.Controls["__main_label1"].Text;
 		});
 		Assert.StartsWith(shown, text);
-		foreach (string key in new[] { "Resuming", "Suspend", "Unattended" })
+		foreach (string key in Keys)
 			Assert.Equal(value, reg.GetInt(State + key, "gpd0:"));
 	}
 }
