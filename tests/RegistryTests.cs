@@ -16,11 +16,13 @@ public class RegistryTests
 		reg.SetDWordValue("Software", "d", -2);
 		reg.SetBinaryValue("Software", "b", new byte[] { 1, 0, 255 });
 		reg.SetMultiStringValue("Software", "m", new[] { "a", "bc" });
+		reg.SetMultiStringValue("Software", "none", new string[0]);
 		Assert.Equal("on", reg.GetString("Software", "s"));
 		Assert.Equal(-2, reg.GetInt("Software", "d"));
 		Assert.Equal(-2, reg.GetValue("Software", "d"));
 		Assert.Equal(new byte[] { 1, 0, 255 }, reg.GetBytesArray("Software", "b"));
 		Assert.Equal(new[] { "a", "bc" }, reg.GetStringsArray("Software", "m"));
+		Assert.Empty(reg.GetStringsArray("Software", "none"));
 		Assert.Equal("REG_SZ", reg.GetValueKind("Software", "s"));
 		Assert.Equal("REG_DWORD", reg.GetValueKind("Software", "d"));
 		Assert.Equal("REG_BINARY", reg.GetValueKind("Software", "b"));

@@ -321,15 +321,18 @@ namespace Registry
 				case RegistryValueKind.REG_SZ:
 				case RegistryValueKind.REG_EXPAND_SZ:
 					string stringVal = System.Text.Encoding.Unicode.GetString(val,0,size);
-					// Stored strings end in a NUL; everything from the first NUL on is cut off.
+					// Everything from the first NUL on is cut off; a string without one is kept whole.
 					// For example, "ab\0" becomes "ab".
-					return stringVal.Substring(0,stringVal.IndexOf('\0'));
+					return stringVal.Split('\0')[0];
 
 				case RegistryValueKind.REG_MULTI_SZ:
 					string tempMulti = System.Text.Encoding.Unicode.GetString(val,0,size);
 					// A multi-string ends in two NULs; it is cut there and split on single NULs,
-					// so {"a","b"} stored as "a\0b\0\0" comes back as ["a","b"].
-					tempMulti = tempMulti.Substring(0,tempMulti.IndexOf("\0\0"));
+					// so {"a","b"} stored as "a\0b\0\0" comes back as ["a","b"], and an empty list,
+					// stored as one NUL, as an empty array.
+					tempMulti = tempMulti.Substring(0,(tempMulti + "\0\0").IndexOf("\0\0"));
+					if (tempMulti.Length == 0)
+						return new string[0];
 					return tempMulti.Split(new Char[] {'\0'});
 				default:
 					return null;
