@@ -157,9 +157,9 @@ namespace Registry
 			KeyDisposition disp = 0;
 			const RegOptions options = RegOptions.NonVolatile;
 			int retVal = RegCreateKeyEx(baseKey, NewSubKey, 0, null, options, 0, IntPtr.Zero, ref hand, ref disp);
-			// On failure baseKey is not closed before the throw.
 			if (retVal != 0)
 			{
+				Close(baseKey);
 				throw new System.Runtime.InteropServices.ExternalException("An error occured creating the registry key.");
 			}
 			else
@@ -181,21 +181,24 @@ namespace Registry
 		}
 
 		/// <summary>
-		/// RegDeleteKey is called the same way here as in DeleteSubKey, and its return code is
-		/// ignored in both.
+		/// RegDeleteKey is called the same way here as in DeleteSubKey; a failure throws in both.
 		/// </summary>
 		public void DeleteSubKeyTree(string SubKey, string RemoveKey)
 		{
 			uint baseKey = OpenSubKey(SubKey);
-			RegDeleteKey(baseKey, RemoveKey);
+			int retVal = RegDeleteKey(baseKey, RemoveKey);
 			Close(baseKey);
+			if (retVal != 0)
+				throw new System.Runtime.InteropServices.ExternalException("An error occured deleting the registry key");
 		}
 
 		public void DeleteSubKey(string SubKey, string RemoveKey)
 		{
 			uint baseKey = OpenSubKey(SubKey);
-			RegDeleteKey(baseKey, RemoveKey);
+			int retVal = RegDeleteKey(baseKey, RemoveKey);
 			Close(baseKey);
+			if (retVal != 0)
+				throw new System.Runtime.InteropServices.ExternalException("An error occured deleting the registry key");
 		}
 
 		/// <summary>
@@ -350,7 +353,7 @@ namespace Registry
 			Close(baseKey);
 			if (result != 0)
 			{
-				throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error(),"Error retrieving value type");
+				throw new System.ComponentModel.Win32Exception(result,"Error retrieving value type");
 			}
 			return type.ToString();
 		}
@@ -366,7 +369,7 @@ namespace Registry
 			Close(baseKey);
 			if (result != 0)
 			{
-				throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error(),"Error writing to the RegistryKey");
+				throw new System.ComponentModel.Win32Exception(result,"Error writing to the RegistryKey");
 			}
 		}
 		
@@ -381,7 +384,7 @@ namespace Registry
 			Close(baseKey);
 			if (result != 0)
 			{
-				throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error(),"Error writing to the RegistryKey");
+				throw new System.ComponentModel.Win32Exception(result,"Error writing to the RegistryKey");
 			}
 		}
 		
@@ -395,7 +398,7 @@ namespace Registry
 			Close(baseKey);
 			if (result != 0)
 			{
-				throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error(),"Error writing to the RegistryKey");
+				throw new System.ComponentModel.Win32Exception(result,"Error writing to the RegistryKey");
 			}
 		}
 
@@ -417,7 +420,7 @@ namespace Registry
 			Close(baseKey);
 			if (result != 0)
 			{
-				throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error(),"Error writing to the RegistryKey");
+				throw new System.ComponentModel.Win32Exception(result,"Error writing to the RegistryKey");
 			}
 		
 		}
@@ -427,10 +430,14 @@ namespace Registry
 			uint baseKey = OpenSubKey(SubKey);
 			int result = RegDeleteValue(baseKey,ValueName);
 			Close(baseKey);
-			// Only error 87 is reported; any other failure code is ignored.
+			// Error 87 is a missing value; any other failure code is reported as it is.
 			if (result == 87) 
 			{
 				throw new System.ArgumentException("name is not a valid reference to a value (and throwOnMissingValue is true) or name is null");
+			}
+			else if (result != 0)
+			{
+				throw new System.ComponentModel.Win32Exception(result,"Error deleting the value");
 			}
 		}
 
