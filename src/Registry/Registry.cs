@@ -271,21 +271,18 @@ namespace Registry
 
 		public string[] GetStringsArray(string SubKey, string ValueName)
 		{
-			object o = GetValue(SubKey,ValueName);
-			return (string[])o;
+			return (string[])GetValue(SubKey,ValueName);
 		}
 
 
 		public byte[] GetBytesArray(string SubKey, string ValueName)
 		{
-			object o = GetValue(SubKey,ValueName);
-			return (byte[])o;
+			return (byte[])GetValue(SubKey,ValueName);
 		}
 		
 		public int GetInt(string SubKey, string ValueName)
 		{
-			object o = GetValue(SubKey,ValueName);
-			return (int)o;
+			return (int)GetValue(SubKey,ValueName);
 		}
 
 		/// <summary>
@@ -391,10 +388,9 @@ namespace Registry
 		public void SetBinaryValue(string SubKey,string ValueName,Byte[] Value)
 		{
 			RegistryValueKind type = RegistryValueKind.REG_BINARY;
-			byte[] data = Value;
-			int size = data.Length;
+			int size = Value.Length;
 			uint baseKey = OpenSubKey(SubKey);
-			int result = RegSetValueEx(baseKey,ValueName,0,type,data,size);
+			int result = RegSetValueEx(baseKey,ValueName,0,type,Value,size);
 			Close(baseKey);
 			if (result != 0)
 			{
